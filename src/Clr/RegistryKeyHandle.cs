@@ -1,0 +1,46 @@
+using System;
+using Microsoft.Win32;
+
+namespace Clr {
+    /// <summary>
+    /// Owns the given key: disposing this wrapper disposes the key, and a null key is accepted and
+    /// simply skipped.
+    /// </summary>
+    internal class RegistryKeyHandle : IDisposable {
+        private RegistryKey m_handle;
+
+        public RegistryKeyHandle(RegistryKey _ptr) {
+            m_handle = _ptr;
+        }
+
+        public RegistryKey op_MemberSelection() {
+            return m_handle;
+        }
+
+        private void ReleaseHandle() {
+            if(valid()) {
+                IDisposable obj = m_handle;
+                if(obj != null)
+                    obj.Dispose();
+            }
+        }
+
+        private bool valid() {
+            return m_handle != null;
+        }
+
+        /// <summary>
+        /// The key is released only when disposing is true, so no call with false touches it.
+        /// </summary>
+        protected virtual void Dispose(bool disposing) {
+            if(disposing) {
+                ReleaseHandle();
+            }
+        }
+
+        public void Dispose() {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}

@@ -1,0 +1,45 @@
+namespace Clr.interop
+{
+using Clr.interop;
+
+/// <summary>
+/// Owns a native pointer that is released through Module1.gu when the buffer is disposed.
+/// </summary>
+internal class NativeBuffer : context_node_base, System.IDisposable
+{
+	private unsafe sbyte* _ptr;
+
+	private void Cleanup()
+	{
+		this._do_delete();
+	}
+
+	private unsafe void _do_delete()
+	{
+		// A null pointer means nothing was allocated, so there is nothing to release.
+		if (this._ptr != null)
+		{
+			Module1.gu((void*)this._ptr);
+		}
+	}
+
+	protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool fDisposing)
+	{
+		if (fDisposing)
+		{
+			this.Cleanup();
+		}
+		else
+		{
+			this._do_delete();
+		}
+	}
+
+	public void Dispose()
+	{
+		this.Dispose(true);
+		System.GC.SuppressFinalize(this);
+	}
+};
+
+}

@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace SpiMngx
+{
+	internal sealed class FileInfo2 : FileInfo, IDisposable
+	{
+		#region IDisposable メンバ
+
+		protected void Dispose(bool disposing)
+		{
+			unsafe
+			{
+				if (disposing)
+					//
+					// マネージ状態を破棄します (マネージ オブジェクト)。
+					//
+					Module1.delete((void*)GetFileInfo());
+				else
+				{
+					//
+					// マネージ以外の状態を破棄します
+					//
+					Module1.delete((void*)GetFileInfo());
+				}
+			}
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+		#endregion
+	}
+	//
+	// 概要:
+	//     書庫の情報を示すFileInfoの配列
+	//
+	[DefaultMember("Item")]
+	public sealed class FileInfoCollection : List<FileInfo>, IDisposable
+	{
+		private unsafe void* m_hInfo;
+		private unsafe FileInfoCollection(void* hInfo)
+		{
+			m_hInfo = hInfo;
+		}
+
+		/// <summary>
+		/// Returns null if the handle cannot be locked. Otherwise the collection keeps hInfo and
+		/// passes it to LocalFree in Dispose.
+		/// </summary>
+		internal unsafe static FileInfoCollection Create(void* hInfo)
+		{
+			fileInfo* ptr = (fileInfo*)Module1.LocalLock(hInfo);
+			if (ptr == null)
+				return null;
+
+			FileInfoCollection tmp = new FileInfoCollection(hInfo);
+			//
+			// NOTE: 最後のエントリはmethod[0]が必ず0である為、それを見て終端を判定。
+			//
+			for (; *ptr->method != '\0'; ptr = ptr + 1)
+				tmp.Add(new FileInfo(ptr));
+
+			return tmp;
+		}
+
+		#region IDisposable メンバ
+
+		protected unsafe void Dispose(bool disposing)
+		{
+			if (disposing)
+			{
+				// A null handle is skipped, so disposing a collection that holds no memory does
+				// nothing.
+				if (m_hInfo != null)
+					Module1.LocalFree(m_hInfo);
+			}
+		}
+
+		public void Dispose()
+		{
+			Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+		#endregion
+	}
+}

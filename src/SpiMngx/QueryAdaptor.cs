@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+
+namespace SpiMngx
+{
+	internal class QueryAdaptor
+	{
+
+		/// <summary>
+		/// Returns the first plug-in in list order that supports the file, or null when none does.
+		/// </summary>
+		public static unsafe ImagePlugin FindImagePlugin(List<ImagePlugin> plugins, sbyte* fileName, void* buffer)
+		{
+			ImagePlugin spi = null;
+			foreach (ImagePlugin tmpSpi in plugins)
+			{
+                spi = tmpSpi;
+				if (spi.IsLoaded)
+				{
+					if (spi.IsSupportedEx(fileName, buffer)) return spi;
+				} 
+                else
+				{
+					// A nonzero result means loading succeeded; a plug-in that fails to load is
+					// skipped.
+					int result = spi.Load();
+					if (result != 0)
+					{
+						if (spi.IsSupportedEx(fileName, buffer)) return spi;
+						// A plug-in loaded only for this check is unloaded again when it declines,
+						// while plug-ins that were already loaded stay loaded.
+						spi.Free();
+					}
+				}
+			}
+
+			return null;
+		}
+
+		/// <summary>
+		/// Same search as for images: first match in list order, and plug-ins loaded for the check
+		/// are freed on rejection.
+		/// </summary>
+		public static unsafe ArchivePlugin FindArchivePlugin(List<ArchivePlugin> plugins, sbyte* fileName, void* buffer)
+		{
+			ArchivePlugin spi = null;
+			foreach (ArchivePlugin tmpSpi in plugins)
+			{
+                spi = tmpSpi;
+				if (spi.IsLoaded)
+				{
+					if (spi.IsSupportedEx(fileName, buffer)) return spi;
+				} 
+                else
+				{
+					int result = spi.Load();
+					if (result != 0)
+					{
+						if (spi.IsSupportedEx(fileName, buffer)) return spi;
+						spi.Free();
+					}
+				}
+			}
+
+			return null;
+		}
+
+	}
+}
