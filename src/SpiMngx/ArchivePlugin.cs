@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Runtime.InteropServices;
+using Clr.interop;
 
 namespace SpiMngx
 {
@@ -71,6 +73,97 @@ namespace SpiMngx
 			int length = (int)(buffer.Length - buffer.Position);
 			IntPtr pointer = buffer.GetCurrentPointer();
 			this.GetFileDirect(pointer, length, info, destDir);
+		}
+
+		public FileInfoCollection GetArchiveInfo(IntPtr pointer, int length)
+		{
+			return GetArchiveInfo(null, pointer, length);
+		}
+
+		public FileInfoCollection GetArchiveInfo(string path, int offset)
+		{
+			return GetArchiveInfo(path, IntPtr.Zero, offset);
+		}
+
+		public FileInfo GetFileInfo(IntPtr pointer, int length, string fileName)
+		{
+			return GetFileInfo(null, pointer, length, fileName);
+		}
+
+		public FileInfo GetFileInfo(string path, int offset, string fileName)
+		{
+			return GetFileInfo(path, IntPtr.Zero, offset, fileName);
+		}
+
+		/// <summary>
+		/// The archive is in memory at pointer; the entry comes back as a LocalStream of FileSize bytes.
+		/// </summary>
+		public unsafe LocalStream GetFile(IntPtr pointer, int length, FileInfo info)
+		{
+			void* hData;
+			GetFile(pointer, length, info, (sbyte*)&hData, 0x100);
+			return new LocalStream(hData, info.FileSize);
+		}
+
+		public void GetFile(IntPtr pointer, int length, FileInfo info, string destPath)
+		{
+			using (LocalStream data = GetFile(pointer, length, info))
+			using (FileStream file = File.Create(destPath))
+			{
+				data.CopyTo(file);
+			}
+		}
+
+		/// <summary>
+		/// The plug-in itself writes the entry into destDir under its FileName.
+		/// </summary>
+		public unsafe void GetFileDirect(IntPtr pointer, int length, FileInfo info, string destDir)
+		{
+			using (marshal_context context = new marshal_context())
+			{
+				GetFile(pointer, length, info, ToAnsi(context, destDir), 0);
+			}
+		}
+
+		//
+		// 概要:
+		//     pathがnullならpointerのメモリ上の書庫（lengthはその長さ）、
+		//     そうでなければファイルpathの書庫（lengthはその開始位置）
+		//
+		private unsafe FileInfoCollection GetArchiveInfo(string path, IntPtr pointer, int length)
+		{
+			ThrowIfInvalid(lpGetArchiveInfo);
+			void* hInfo;
+			using (marshal_context context = new marshal_context())
+			{
+				ThrowIfError(lpGetArchiveInfo(Input(context, path, pointer, out uint flag), length, flag, &hInfo));
+			}
+			return FileInfoCollection.Create(hInfo);
+		}
+
+		private unsafe FileInfo GetFileInfo(string path, IntPtr pointer, int length, string fileName)
+		{
+			ThrowIfInvalid(lpGetFileInfo);
+			FileInfo2 ret = new FileInfo2((fileInfo*)Marshal.AllocHGlobal(sizeof(fileInfo)));
+			int code;
+			using (marshal_context context = new marshal_context())
+			{
+				code = lpGetFileInfo(Input(context, path, pointer, out uint flag), length, ToAnsi(context, fileName), flag, ret.GetFileInfo());
+			}
+			if (code != 0)
+				ret.Dispose();
+			ThrowIfError(code);
+			return ret;
+		}
+
+		//
+		// 概要:
+		//     メモリ上の書庫から、infoの位置にある項目を取り出す（outputFlagは出力先の種類）
+		//
+		private unsafe void GetFile(IntPtr pointer, int length, FileInfo info, sbyte* dest, uint outputFlag)
+		{
+			ThrowIfInvalid(lpGetFile);
+			ThrowIfError(lpGetFile((sbyte*)pointer + info.Position, length - info.Position, dest, outputFlag | 1, null, 0));
 		}
 	}
 }

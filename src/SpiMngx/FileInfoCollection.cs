@@ -6,6 +6,10 @@ namespace SpiMngx
 {
 	internal sealed class FileInfo2 : FileInfo, IDisposable
 	{
+		internal unsafe FileInfo2(fileInfo* info) : base(info)
+		{
+		}
+
 		#region IDisposable メンバ
 
 		protected void Dispose(bool disposing)

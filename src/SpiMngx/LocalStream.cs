@@ -141,6 +141,15 @@ namespace SpiMngx
 			}
 		}
 
+		public sealed override unsafe int Read(byte[] buffer, int offset, int count)
+		{
+			// Reads from the position as ReadByte does: fewer bytes near the end, 0 at the end.
+			int n = Math.Max(0, Math.Min(count, m_length - m_position));
+			System.Runtime.InteropServices.Marshal.Copy(new IntPtr((byte*)m_data + m_position), buffer, offset, n);
+			m_position += n;
+			return n;
+		}
+
 		public sealed override long Seek(long offset, SeekOrigin origin)
 		{
 			// Offsets must fit in an int; for example 2^31 fails the round-trip check and throws.

@@ -20,10 +20,10 @@ namespace SpiMngx
 				} 
                 else
 				{
-					// A nonzero result means loading succeeded; a plug-in that fails to load is
+					// A result other than Invalid means loading succeeded; a plug-in that fails to load is
 					// skipped.
-					int result = spi.Load();
-					if (result != 0)
+					SpiVer result = spi.Load();
+					if (result != SpiVer.Invalid)
 					{
 						if (spi.IsSupportedEx(fileName, buffer)) return spi;
 						// A plug-in loaded only for this check is unloaded again when it declines,
@@ -52,8 +52,8 @@ namespace SpiMngx
 				} 
                 else
 				{
-					int result = spi.Load();
-					if (result != 0)
+					SpiVer result = spi.Load();
+					if (result != SpiVer.Invalid)
 					{
 						if (spi.IsSupportedEx(fileName, buffer)) return spi;
 						spi.Free();

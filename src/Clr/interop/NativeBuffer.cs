@@ -9,6 +9,14 @@ internal class NativeBuffer : context_node_base, System.IDisposable
 {
 	private unsafe sbyte* _ptr;
 
+	public unsafe NativeBuffer(sbyte** _to_object, string _from_object)
+	{
+		// The native copy is ANSI and null-terminated, so the caller receives a char-compatible
+		// pointer.
+		this._ptr = (sbyte*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(_from_object).ToPointer();
+		*_to_object = this._ptr;
+	}
+
 	private void Cleanup()
 	{
 		this._do_delete();
