@@ -41,7 +41,6 @@ internal static unsafe class Module1
 /// </summary>
 internal struct HINSTANCE__
 {
-	public int unused;
 }
 
 /// <summary>

@@ -76,6 +76,8 @@ namespace SpiMngx.Tests
 			{
 				string dest = Path.Combine(Dir, "saved." + format);
 				spi.SavePicture(path, dest, format);
+				if (format == ImageFormat.Bmp)
+					Assert.Equal(54, System.BitConverter.ToInt32(File.ReadAllBytes(dest), 10));
 				using (Bitmap saved = new Bitmap(dest))
 				{
 					Assert.Equal(new Size(3, 2), saved.Size);
