@@ -93,6 +93,8 @@ namespace SpiMngx.Tests
 				data.Seek(-10, SeekOrigin.End);
 				Assert.Equal(10, data.Read(buffer, 5, 20));
 				Assert.Equal(0, data.Read(buffer, 0, 1));
+				Assert.Throws<IOException>(() => data.Seek(-1, SeekOrigin.Begin));
+				Assert.Equal(Text.Length, data.Position);
 				Assert.Equal(Text.Take(5).Concat(Text.Skip(Text.Length - 10)), buffer.Take(15));
 			}
 		}

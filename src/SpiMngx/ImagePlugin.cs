@@ -30,8 +30,8 @@ namespace SpiMngx
 			}
 			else
 			{
-				Image image = CreateImage(hInfo, hPixels);
-				image.Save(destPath, format);
+				using (Image image = CreateImage(hInfo, hPixels))
+					image.Save(destPath, format);
 				// The System.Drawing path always reports 0; failures there surface as exceptions.
 				return 0;
 			}

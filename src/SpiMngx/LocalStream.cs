@@ -155,24 +155,26 @@ namespace SpiMngx
 			// Offsets must fit in an int; for example 2^31 fails the round-trip check and throws.
 			int newPos = (int)offset;
 			if ((long)newPos != offset) throw new IOException();
+			int position = m_position;
 
 			switch (origin)
 			{
 			case SeekOrigin.Begin:
-				m_position = newPos;
+				position = newPos;
 				break;
 
 			case SeekOrigin.Current:
-				m_position += newPos;
+				position += newPos;
 				break;
 
 			case SeekOrigin.End:
-				m_position = m_length + newPos;
+				position = m_length + newPos;
 				break;
 			}
 
-			// Only moving past the end is rejected; a negative result is not caught here.
-			if (m_position > m_length) throw new IOException();
+			// Moving before the start or past the end is rejected, and the position stays where it was.
+			if (position < 0 || position > m_length) throw new IOException();
+			m_position = position;
 			return (long)m_position;
 		}
 

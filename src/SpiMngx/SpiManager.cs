@@ -421,7 +421,7 @@ namespace SpiMngx
 					spi2.Free();
 			}
 			//最後の;を消す
-			if (sb.Length != 0)
+			if (sb.Length != 0 && sb[sb.Length - 1] == ';')
 			{
 				sb.Length = sb.Length - 1;
 			}

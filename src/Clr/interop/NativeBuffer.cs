@@ -28,6 +28,7 @@ internal class NativeBuffer : context_node_base, System.IDisposable
 		if (this._ptr != null)
 		{
 			Module1.gu((void*)this._ptr);
+			this._ptr = null;
 		}
 	}
 

@@ -26,11 +26,11 @@ internal class NativeUnicodeString : context_node_base, System.IDisposable
 
 	private void _do_delete()
 	{
-		// The handle is never reset after freeing, so calling Dispose twice frees the same block
-		// twice.
+		// The handle is reset after freeing, so calling Dispose twice frees the block once.
 		if (this._ip != System.IntPtr.Zero)
 		{
 			System.Runtime.InteropServices.Marshal.FreeHGlobal(this._ip);
+			this._ip = System.IntPtr.Zero;
 		}
 	}
 
