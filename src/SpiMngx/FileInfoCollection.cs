@@ -20,13 +20,13 @@ namespace SpiMngx
 					//
 					// マネージ状態を破棄します (マネージ オブジェクト)。
 					//
-					Module1.delete((void*)GetFileInfo());
+					NativeMethods.Delete(GetFileInfo());
 				else
 				{
 					//
 					// マネージ以外の状態を破棄します
 					//
-					Module1.delete((void*)GetFileInfo());
+					NativeMethods.Delete(GetFileInfo());
 				}
 			}
 		}
@@ -57,7 +57,7 @@ namespace SpiMngx
 		/// </summary>
 		internal unsafe static FileInfoCollection Create(void* hInfo)
 		{
-			fileInfo* ptr = (fileInfo*)Module1.LocalLock(hInfo);
+			fileInfo* ptr = (fileInfo*)NativeMethods.LocalLock(hInfo);
 			if (ptr == null)
 				return null;
 
@@ -80,7 +80,7 @@ namespace SpiMngx
 				// A null handle is skipped, so disposing a collection that holds no memory does
 				// nothing.
 				if (m_hInfo != null)
-					Module1.LocalFree(m_hInfo);
+					NativeMethods.LocalFree(m_hInfo);
 			}
 		}
 

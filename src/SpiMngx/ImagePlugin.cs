@@ -205,9 +205,9 @@ namespace SpiMngx
 			ret.ColorDepth = info.colorDepth;
 			if (info.hInfo != null)
 			{
-				ret.Text = new string((sbyte*)Module1.LocalLock(info.hInfo));
-				Module1.LocalUnlock(info.hInfo);
-				Module1.LocalFree(info.hInfo);
+				ret.Text = new string((sbyte*)NativeMethods.LocalLock(info.hInfo));
+				NativeMethods.LocalUnlock(info.hInfo);
+				NativeMethods.LocalFree(info.hInfo);
 			}
 			return ret;
 		}
@@ -226,7 +226,7 @@ namespace SpiMngx
 			void* hInfo, hPixels;
 			Decode(func, path, pointer, length, &hInfo, &hPixels);
 
-			BITMAPINFOHEADER* bih = (BITMAPINFOHEADER*)Module1.LocalLock(hInfo);
+			BITMAPINFOHEADER* bih = (BITMAPINFOHEADER*)NativeMethods.LocalLock(hInfo);
 			info = new BitmapInfo();
 			info.Width = bih->biWidth;
 			info.Height = bih->biHeight;
@@ -240,8 +240,8 @@ namespace SpiMngx
 			info.ClrUsed = bih->biClrUsed;
 			info.Palette = GetPalette(bih);
 			int size = ImageSize(bih);
-			Module1.LocalUnlock(hInfo);
-			Module1.LocalFree(hInfo);
+			NativeMethods.LocalUnlock(hInfo);
+			NativeMethods.LocalFree(hInfo);
 			return new LocalStream(hPixels, size);
 		}
 
@@ -255,8 +255,8 @@ namespace SpiMngx
 			}
 			finally
 			{
-				Module1.LocalFree(hInfo);
-				Module1.LocalFree(hPixels);
+				NativeMethods.LocalFree(hInfo);
+				NativeMethods.LocalFree(hPixels);
 			}
 		}
 
@@ -270,8 +270,8 @@ namespace SpiMngx
 			}
 			finally
 			{
-				Module1.LocalFree(hInfo);
-				Module1.LocalFree(hPixels);
+				NativeMethods.LocalFree(hInfo);
+				NativeMethods.LocalFree(hPixels);
 			}
 		}
 
@@ -281,8 +281,8 @@ namespace SpiMngx
 		//
 		private unsafe int InternalSavePicture(string destPath, void* hInfo, void* hPixels)
 		{
-			BITMAPINFOHEADER* bih = (BITMAPINFOHEADER*)Module1.LocalLock(hInfo);
-			byte* bits = (byte*)Module1.LocalLock(hPixels);
+			BITMAPINFOHEADER* bih = (BITMAPINFOHEADER*)NativeMethods.LocalLock(hInfo);
+			byte* bits = (byte*)NativeMethods.LocalLock(hPixels);
 			int infoSize = (int)bih->biSize + PaletteCount(bih) * 4;
 			int bitsSize = ImageSize(bih);
 			try
@@ -307,8 +307,8 @@ namespace SpiMngx
 			}
 			finally
 			{
-				Module1.LocalUnlock(hInfo);
-				Module1.LocalUnlock(hPixels);
+				NativeMethods.LocalUnlock(hInfo);
+				NativeMethods.LocalUnlock(hPixels);
 			}
 		}
 
@@ -318,8 +318,8 @@ namespace SpiMngx
 		//
 		private unsafe Image CreateImage(void* hInfo, void* hPixels)
 		{
-			BITMAPINFOHEADER* bih = (BITMAPINFOHEADER*)Module1.LocalLock(hInfo);
-			byte* bits = (byte*)Module1.LocalLock(hPixels);
+			BITMAPINFOHEADER* bih = (BITMAPINFOHEADER*)NativeMethods.LocalLock(hInfo);
+			byte* bits = (byte*)NativeMethods.LocalLock(hPixels);
 			int width = bih->biWidth;
 			int height = Math.Abs(bih->biHeight);
 			int stride = Stride(bih);
@@ -351,8 +351,8 @@ namespace SpiMngx
 				Buffer.MemoryCopy(src, (byte*)data.Scan0 + (long)y * data.Stride, data.Stride, Math.Min(stride, data.Stride));
 			}
 			bitmap.UnlockBits(data);
-			Module1.LocalUnlock(hInfo);
-			Module1.LocalUnlock(hPixels);
+			NativeMethods.LocalUnlock(hInfo);
+			NativeMethods.LocalUnlock(hPixels);
 			return bitmap;
 		}
 

@@ -36,7 +36,7 @@ namespace SpiMngx
 		{
 			m_hLocal = hLocal.ToPointer();
 			// LocalLock yields the data address that all reads and pointer accessors use.
-			m_data = (void*)Module1.LocalLock(m_hLocal);
+			m_data = (void*)NativeMethods.LocalLock(m_hLocal);
 			m_length = length;
 			return new IntPtr(m_data);
 		}
@@ -49,7 +49,7 @@ namespace SpiMngx
 		{
 			void* hLocal = m_hLocal;
 			m_hLocal = null;
-			if (hLocal != null) Module1.LocalUnlock(hLocal);
+			if (hLocal != null) NativeMethods.LocalUnlock(hLocal);
 			return new IntPtr(hLocal);
 		}
 
@@ -59,7 +59,7 @@ namespace SpiMngx
 			// harmless.
 			if (m_hLocal != null)
 			{
-				Module1.LocalFree(m_hLocal);
+				NativeMethods.LocalFree(m_hLocal);
 				m_hLocal = null;
 			}
 		}

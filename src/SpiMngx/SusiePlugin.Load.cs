@@ -30,19 +30,19 @@ namespace SpiMngx
 			{
 				char* path;
 				context._clean_up_list.AddLast(new NativeUnicodeString(&path, mSpiName));
-				LibraryHandle = Module1.LoadLibraryW(path);
+				LibraryHandle = NativeMethods.LoadLibraryW(path);
 			}
 
-			lpGetPluginInfo = (delegate* unmanaged[Stdcall]<int, sbyte*, int, int>)Module1.GetProcAddress(LibraryHandle, "GetPluginInfo");
-			lpIsSupported = (delegate* unmanaged[Stdcall]<sbyte*, void*, int>)Module1.GetProcAddress(LibraryHandle, "IsSupported");
+			lpGetPluginInfo = (delegate* unmanaged[Stdcall]<int, sbyte*, int, int>)NativeMethods.GetProcAddress(LibraryHandle, "GetPluginInfo");
+			lpIsSupported = (delegate* unmanaged[Stdcall]<sbyte*, void*, int>)NativeMethods.GetProcAddress(LibraryHandle, "IsSupported");
 
-			lpGetPictureInfo = (delegate* unmanaged[Stdcall]<sbyte*, int, uint, pictureInfo*, int>)Module1.GetProcAddress(LibraryHandle, "GetPictureInfo");
-			lpGetPicture = (delegate* unmanaged[Stdcall]<sbyte*, int, uint, void**, void**, void*, int, int>)Module1.GetProcAddress(LibraryHandle, "GetPicture");
-			lpGetPreview = (delegate* unmanaged[Stdcall]<sbyte*, int, uint, void**, void**, void*, int, int>)Module1.GetProcAddress(LibraryHandle, "GetPreview");
+			lpGetPictureInfo = (delegate* unmanaged[Stdcall]<sbyte*, int, uint, pictureInfo*, int>)NativeMethods.GetProcAddress(LibraryHandle, "GetPictureInfo");
+			lpGetPicture = (delegate* unmanaged[Stdcall]<sbyte*, int, uint, void**, void**, void*, int, int>)NativeMethods.GetProcAddress(LibraryHandle, "GetPicture");
+			lpGetPreview = (delegate* unmanaged[Stdcall]<sbyte*, int, uint, void**, void**, void*, int, int>)NativeMethods.GetProcAddress(LibraryHandle, "GetPreview");
 
-			lpGetArchiveInfo = (delegate* unmanaged[Stdcall]<sbyte*, int, uint, void**, int>)Module1.GetProcAddress(LibraryHandle, "GetArchiveInfo");
-			lpGetFileInfo = (delegate* unmanaged[Stdcall]<sbyte*, int, sbyte*, uint, fileInfo*, int>)Module1.GetProcAddress(LibraryHandle, "GetFileInfo");
-			lpGetFile = (delegate* unmanaged[Stdcall]<sbyte*, int, sbyte*, uint, void*, int, int>)Module1.GetProcAddress(LibraryHandle, "GetFile");
+			lpGetArchiveInfo = (delegate* unmanaged[Stdcall]<sbyte*, int, uint, void**, int>)NativeMethods.GetProcAddress(LibraryHandle, "GetArchiveInfo");
+			lpGetFileInfo = (delegate* unmanaged[Stdcall]<sbyte*, int, sbyte*, uint, fileInfo*, int>)NativeMethods.GetProcAddress(LibraryHandle, "GetFileInfo");
+			lpGetFile = (delegate* unmanaged[Stdcall]<sbyte*, int, sbyte*, uint, void*, int, int>)NativeMethods.GetProcAddress(LibraryHandle, "GetFile");
 
 			SpiVer ver = SpiVer.Invalid;
 			if (lpGetPluginInfo != null)
@@ -98,7 +98,7 @@ namespace SpiMngx
 
 		public unsafe void ConfigurationDlg(IntPtr parent, int function)
 		{
-			delegate* unmanaged[Stdcall]<void*, int, int> lpConfigurationDlg = (delegate* unmanaged[Stdcall]<void*, int, int>)Module1.GetProcAddress(LibraryHandle, "ConfigurationDlg");
+			delegate* unmanaged[Stdcall]<void*, int, int> lpConfigurationDlg = (delegate* unmanaged[Stdcall]<void*, int, int>)NativeMethods.GetProcAddress(LibraryHandle, "ConfigurationDlg");
 			ThrowIfInvalid(lpConfigurationDlg);
 			ThrowIfError(lpConfigurationDlg(parent.ToPointer(), function));
 		}

@@ -110,7 +110,7 @@ namespace SpiMngx
 		{
 			if (LibraryHandle != null)
 			{
-				Module1.FreeLibrary(LibraryHandle);
+				NativeMethods.FreeLibrary(LibraryHandle);
 				// Nulling the handle makes a second Free a no-op and makes IsLoaded report false.
 				LibraryHandle = null;
 			}

@@ -3,7 +3,8 @@ namespace Clr.interop
 using Clr.interop;
 
 /// <summary>
-/// Owns a native pointer that is released through Module1.gu when the buffer is disposed.
+/// Owns a native pointer that is released through NativeMethods.DeleteArray when the buffer is
+/// disposed.
 /// </summary>
 internal class NativeBuffer : context_node_base, System.IDisposable
 {
@@ -27,7 +28,7 @@ internal class NativeBuffer : context_node_base, System.IDisposable
 		// A null pointer means nothing was allocated, so there is nothing to release.
 		if (this._ptr != null)
 		{
-			Module1.gu((void*)this._ptr);
+			NativeMethods.DeleteArray(this._ptr);
 			this._ptr = null;
 		}
 	}

@@ -2,10 +2,10 @@ using System.Runtime.InteropServices;
 
 /// <summary>
 /// The native functions that the library calls: kernel32's local memory and module functions, and
-/// delete / delete[] (gu) for what the library itself allocates with Marshal.AllocHGlobal or
+/// Delete and DeleteArray for what the library itself allocates with Marshal.AllocHGlobal or
 /// Marshal.StringToHGlobalAnsi.
 /// </summary>
-internal static unsafe class Module1
+internal static unsafe class NativeMethods
 {
 	[DllImport("kernel32")]
 	public static extern void* LocalLock(void* hMem);
@@ -25,12 +25,12 @@ internal static unsafe class Module1
 	[DllImport("kernel32")]
 	public static extern int FreeLibrary(HINSTANCE__* hLibModule);
 
-	public static void delete(void* ptr)
+	public static void Delete(void* ptr)
 	{
 		Marshal.FreeHGlobal((System.IntPtr)ptr);
 	}
 
-	public static void gu(void* ptr)
+	public static void DeleteArray(void* ptr)
 	{
 		Marshal.FreeHGlobal((System.IntPtr)ptr);
 	}
