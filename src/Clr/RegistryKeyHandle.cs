@@ -9,19 +9,17 @@ namespace Clr {
     internal class RegistryKeyHandle : IDisposable {
         private RegistryKey m_handle;
 
-        public RegistryKeyHandle(RegistryKey _ptr) {
-            m_handle = _ptr;
+        public RegistryKeyHandle(RegistryKey key) {
+            m_handle = key;
         }
 
-        public RegistryKey op_MemberSelection() {
+        public RegistryKey GetKey() {
             return m_handle;
         }
 
         private void ReleaseHandle() {
             if(valid()) {
-                IDisposable obj = m_handle;
-                if(obj != null)
-                    obj.Dispose();
+                m_handle.Dispose();
             }
         }
 

@@ -25,8 +25,8 @@ namespace SpiMngx
 			{
 				using (RegistryKeyHandle key = new RegistryKeyHandle(Registry.CurrentUser.OpenSubKey(@"Software\Takechin\Susie\Plug-in")))
 				{
-					if (key.op_MemberSelection() != null)
-						AddPlugins(key.op_MemberSelection().GetValue("Path") as string);
+					if (key.GetKey() != null)
+						AddPlugins(key.GetKey().GetValue("Path") as string);
 				}
 			}
 			if ((loadFlags & LoadFlag.SystemDir) == LoadFlag.SystemDir)
