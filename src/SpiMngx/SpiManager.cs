@@ -110,23 +110,16 @@ namespace SpiMngx
 		{
 			get
 			{
-				List<SusiePlugin> retVal = null;
-				SusiePlugin ret;
-				SusiePlugin arcRet = null;
-				ret = null;
-
-				retVal = new List<SusiePlugin>();
+				List<SusiePlugin> retVal = new List<SusiePlugin>();
 				List<ImagePlugin>.Enumerator itor = m_imagePlugins.GetEnumerator();
 				while (itor.MoveNext())
 				{
-					arcRet = itor.Current;
-					retVal.Add(arcRet);
+					retVal.Add(itor.Current);
 				}
 				List<ArchivePlugin>.Enumerator itor2 = m_arcPlugins.GetEnumerator();
 				while (itor2.MoveNext())
 				{
-					ret = itor2.Current;
-					retVal.Add(ret);
+					retVal.Add(itor2.Current);
 				}
 				return retVal;
 			}
@@ -315,10 +308,9 @@ namespace SpiMngx
 		//
 		private unsafe SusiePlugin QueryPluginEx(sbyte* fileName, void* buffer)
 		{
-			SusiePlugin ret = null;
 			// Image plugins take priority; archive plugins are searched only when no image plugin
 			// matches. Null means neither matched.
-			ret = QueryAdaptor.FindImagePlugin(m_imagePlugins, fileName, buffer);
+			SusiePlugin ret = QueryAdaptor.FindImagePlugin(m_imagePlugins, fileName, buffer);
 
 			if (ret == null)
 			{
@@ -340,31 +332,24 @@ namespace SpiMngx
 		//
 		public string GetFileFilter(FilterFlag flags)
 		{
-			StringBuilder retSb = null;
-			StringBuilder sb;
-			SusiePlugin spi;
-			retSb = null;
-			retSb = new StringBuilder();
-			sb = new StringBuilder();
+			StringBuilder retSb = new StringBuilder();
+			StringBuilder sb = new StringBuilder();
 			IList SpiCol = null;
 			int i;
 			string pluginInfoString;
-			pluginInfoString = null;
-			spi = null;
-			// Only the low two bits choose the plugin set: 1 for images, 2 for archives, 3 for
-			// both.
-			switch (((int)flags) & 3)
+			// Only the Image and Archive bits choose the plugin set: images, archives, or both.
+			switch (flags & (FilterFlag.Image | FilterFlag.Archive))
 			{
-				case 1:
-					SpiCol = (IList)m_imagePlugins;
+				case FilterFlag.Image:
+					SpiCol = m_imagePlugins;
 					sb.Append("All Images|");
 					break;
-				case 2:
-					SpiCol = (IList)m_arcPlugins;
+				case FilterFlag.Archive:
+					SpiCol = m_arcPlugins;
 					sb.Append("All Archives|");
 					break;
-				case 3:
-					SpiCol = (IList)Plugins;
+				case FilterFlag.Image | FilterFlag.Archive:
+					SpiCol = Plugins;
 					// In the combined case, the label names only the kinds that have plugins.
 					if (ImagePlugins.Count == 0)
 					{
@@ -387,21 +372,21 @@ namespace SpiMngx
 				//ファイルの種類不明な時を表示
 				return "All files|*.*";
 			}
-			foreach (SusiePlugin spi2 in SpiCol)
+			foreach (SusiePlugin spi in SpiCol)
 			{
 				//まず読み込み
-				bool isUnload = spi2.IsLoaded;
-				if (!isUnload)
+				bool wasLoaded = spi.IsLoaded;
+				if (!wasLoaded)
 				{
-					// A zero result from Load counts as failure, and the plugin adds nothing to
+					// An Invalid result from Load counts as failure, and the plugin adds nothing to
 					// the filter.
-					if (spi2.Load() == 0)
+					if (spi.Load() == SpiVer.Invalid)
 						continue;
 				}
 				//ファイルの名前情報
 				for (i = 2; ; i += 2)
 				{
-					pluginInfoString = spi2.GetPluginInfo(i);
+					pluginInfoString = spi.GetPluginInfo(i);
 					if (pluginInfoString.Length == 0) break;
 
 					// With Each set, every pair also becomes its own "description|pattern" entry,
@@ -409,7 +394,7 @@ namespace SpiMngx
 					if ((flags & FilterFlag.Each) == FilterFlag.Each)
 					{
 						retSb.Append("|");
-						retSb.Append(spi2.GetPluginInfo(i + 1));
+						retSb.Append(spi.GetPluginInfo(i + 1));
 						retSb.Append("|");
 						retSb.Append(pluginInfoString);
 					}
@@ -417,8 +402,8 @@ namespace SpiMngx
 					sb.Append(pluginInfoString);
 					sb.Append(";");
 				}
-				if (!isUnload)
-					spi2.Free();
+				if (!wasLoaded)
+					spi.Free();
 			}
 			//最後の;を消す
 			if (sb.Length != 0 && sb[sb.Length - 1] == ';')
