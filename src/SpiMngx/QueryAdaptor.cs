@@ -10,10 +10,8 @@ namespace SpiMngx
 		/// </summary>
 		public static unsafe ImagePlugin FindImagePlugin(List<ImagePlugin> plugins, sbyte* fileName, void* buffer)
 		{
-			ImagePlugin spi = null;
-			foreach (ImagePlugin tmpSpi in plugins)
+			foreach (ImagePlugin spi in plugins)
 			{
-                spi = tmpSpi;
 				if (spi.IsLoaded)
 				{
 					if (spi.IsSupportedEx(fileName, buffer)) return spi;
@@ -42,10 +40,8 @@ namespace SpiMngx
 		/// </summary>
 		public static unsafe ArchivePlugin FindArchivePlugin(List<ArchivePlugin> plugins, sbyte* fileName, void* buffer)
 		{
-			ArchivePlugin spi = null;
-			foreach (ArchivePlugin tmpSpi in plugins)
+			foreach (ArchivePlugin spi in plugins)
 			{
-                spi = tmpSpi;
 				if (spi.IsLoaded)
 				{
 					if (spi.IsSupportedEx(fileName, buffer)) return spi;
