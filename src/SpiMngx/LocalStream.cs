@@ -20,8 +20,7 @@ namespace SpiMngx
 			bool finished = false;
 			try
 			{
-				IntPtr localPtr = new IntPtr(hLocal);
-				IntPtr attachPtr = Attach(localPtr, length);
+				Attach(new IntPtr(hLocal), length);
 				finished = true;
 			}
 			finally
@@ -36,7 +35,7 @@ namespace SpiMngx
 		{
 			m_hLocal = hLocal.ToPointer();
 			// LocalLock yields the data address that all reads and pointer accessors use.
-			m_data = (void*)NativeMethods.LocalLock(m_hLocal);
+			m_data = NativeMethods.LocalLock(m_hLocal);
 			m_length = length;
 			return new IntPtr(m_data);
 		}
@@ -71,7 +70,6 @@ namespace SpiMngx
 
 		public override bool CanRead
 		{
-			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 			get
 			{
 				return true;
@@ -80,7 +78,6 @@ namespace SpiMngx
 
 		public override bool CanWrite
 		{
-			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 			get
 			{
 				return false;
@@ -89,7 +86,6 @@ namespace SpiMngx
 
 		public override bool CanSeek
 		{
-			[return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
 			get
 			{
 				return true;
@@ -100,7 +96,7 @@ namespace SpiMngx
 		{
 			get
 			{
-				return (long)m_length;
+				return m_length;
 			}
 		}
 
@@ -108,7 +104,7 @@ namespace SpiMngx
 		{
 			get
 			{
-				return (long)m_position;
+				return m_position;
 			}
 			set
 			{
@@ -132,8 +128,7 @@ namespace SpiMngx
 			byte* data = (byte*)m_data;
 			if (m_position < m_length)
 			{
-				byte b = data[m_position++];
-				return (int)b;
+				return data[m_position++];
 			}
 			else
 			{
@@ -154,7 +149,7 @@ namespace SpiMngx
 		{
 			// Offsets must fit in an int; for example 2^31 fails the round-trip check and throws.
 			int newPos = (int)offset;
-			if ((long)newPos != offset) throw new IOException();
+			if (newPos != offset) throw new IOException();
 			int position = m_position;
 
 			switch (origin)
@@ -175,7 +170,7 @@ namespace SpiMngx
 			// Moving before the start or past the end is rejected, and the position stays where it was.
 			if (position < 0 || position > m_length) throw new IOException();
 			m_position = position;
-			return (long)m_position;
+			return m_position;
 		}
 
 		public sealed override void SetLength(long value)
@@ -199,7 +194,7 @@ namespace SpiMngx
 			return new IntPtr(((byte*)m_data) + m_position);
 		}
 
-		protected sealed override void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+		protected sealed override void Dispose(bool disposing)
 		{
 			if (disposing)
 			{
