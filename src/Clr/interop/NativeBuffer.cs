@@ -1,7 +1,5 @@
 namespace Clr.interop
 {
-using Clr.interop;
-
 /// <summary>
 /// Owns a native pointer that is released through NativeMethods.DeleteArray when the buffer is
 /// disposed.
@@ -33,7 +31,7 @@ internal class NativeBuffer : context_node_base, System.IDisposable
 		}
 	}
 
-	protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool fDisposing)
+	protected virtual void Dispose(bool fDisposing)
 	{
 		if (fDisposing)
 		{

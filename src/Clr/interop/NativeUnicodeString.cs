@@ -1,7 +1,5 @@
 namespace Clr.interop
 {
-using Clr.interop;
-
 /// <summary>
 /// Copies a managed string into HGlobal memory and writes its address to the caller's pointer; the
 /// memory lives until Dispose.
@@ -14,8 +12,7 @@ internal class NativeUnicodeString : context_node_base, System.IDisposable
 	{
 		// The native copy is UTF-16 and null-terminated, so the caller receives a
 		// wchar_t-compatible pointer.
-		System.IntPtr ip = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(_from_object);
-		this._ip = ip;
+		this._ip = System.Runtime.InteropServices.Marshal.StringToHGlobalUni(_from_object);
 		*_to_object = (char*)this._ip.ToPointer();
 	}
 
@@ -34,7 +31,7 @@ internal class NativeUnicodeString : context_node_base, System.IDisposable
 		}
 	}
 
-	protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool fDisposing)
+	protected virtual void Dispose(bool fDisposing)
 	{
 		if (fDisposing)
 		{

@@ -27,10 +27,10 @@ namespace Clr.interop
 			}
 		}
 
-		protected virtual void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool isExplicitlyDisposing)
+		protected virtual void Dispose(bool isExplicitlyDisposing)
 		{
 			// Cleanup runs only on an explicit Dispose; the finalizer path releases nothing.
-			if ( isExplicitlyDisposing == true )
+			if ( isExplicitlyDisposing )
 			{
 				this._Track_Back();
 			}
