@@ -61,14 +61,14 @@ namespace SpiMngx
 			if (ptr == null)
 				return null;
 
-			FileInfoCollection tmp = new FileInfoCollection(hInfo);
+			FileInfoCollection collection = new FileInfoCollection(hInfo);
 			//
 			// NOTE: 最後のエントリはmethod[0]が必ず0である為、それを見て終端を判定。
 			//
 			for (; *ptr->method != '\0'; ptr = ptr + 1)
-				tmp.Add(new FileInfo(ptr));
+				collection.Add(new FileInfo(ptr));
 
-			return tmp;
+			return collection;
 		}
 
 		#region IDisposable メンバ
