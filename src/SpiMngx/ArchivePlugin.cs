@@ -150,7 +150,7 @@ namespace SpiMngx
 			{
 				code = lpGetFileInfo(Input(context, path, pointer, out uint flag), length, ToAnsi(context, fileName), flag, ret.GetFileInfo());
 			}
-			if (code != 0)
+			if (code != SpiException.AllRight)
 				ret.Dispose();
 			ThrowIfError(code);
 			return ret;

@@ -32,8 +32,8 @@ namespace SpiMngx
 			{
 				using (Image image = CreateImage(hInfo, hPixels))
 					image.Save(destPath, format);
-				// The System.Drawing path always reports 0; failures there surface as exceptions.
-				return 0;
+				// The System.Drawing path always reports AllRight; failures there surface as exceptions.
+				return SpiException.AllRight;
 			}
 		}
 
@@ -299,7 +299,7 @@ namespace SpiMngx
 					new UnmanagedMemoryStream((byte*)bih, infoSize).CopyTo(file);
 					new UnmanagedMemoryStream(bits, bitsSize).CopyTo(file);
 				}
-				return 0;
+				return SpiException.AllRight;
 			}
 			catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
 			{

@@ -18,7 +18,7 @@ namespace SpiMngx
 		internal static unsafe void ThrowIfInvalid(void* func)
 		{
 			if (func == null)
-				throw new SpiException(-1);
+				throw new SpiException(SpiException.NoFunction);
 		}
 		//
 		// 概要:
@@ -26,7 +26,7 @@ namespace SpiMngx
 		//
 		internal static void ThrowIfError(int code)
 		{
-			if (code != 0) throw new SpiException(code);
+			if (code != SpiException.AllRight) throw new SpiException(code);
 		}
 		#endregion
 
